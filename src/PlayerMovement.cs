@@ -449,7 +449,7 @@ public class PlayerMovement : MonoBehaviour
                 // The animation comes from a running counter over the notes, not from the note
                 // just hit.
                 animator.SetTrigger(notes2[currentAnimationNoteIndex++].anim);
-                GameObject arrow = note.arrowDict[keys[0]];
+                GameObject arrow = note.arrowDict[note.keys[0]];
                 arrow.transform.position = loc;
                 // Stopping the flight is what prevents a miss. Otherwise LerpArrow would finish
                 // and take 20 health for this note.
