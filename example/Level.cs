@@ -64,7 +64,7 @@ public static class Level
     {
         while (SceneManager.sceneToLoad == null)
         {
-            float nextBeat = (float)(AudioSettings.dspTime - level.dspSongTime - 0 - level.musicStartOffset) / level.secPerBeat;
+            float nextBeat = (float)(AudioSettings.dspTime - level.dspSongTime - level.musicStartOffset) / level.secPerBeat;
             if (nextBeat >= beat)
             {
                 EngineLoop.Frame(keys);

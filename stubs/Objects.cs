@@ -14,7 +14,7 @@ namespace UnityEngine
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
             GameObject copy = new GameObject(original.name + "(Clone)");
-            foreach (Component component in original.components.Skip(1))
+            foreach (Component component in original.components.Skip(1)) // the copy has a Transform of its own
             {
                 copy.components.Add(component.Copy(copy));
             }

@@ -23,8 +23,6 @@ public class LevelTests
 
     static AudioSource Effects(PlayerMovement level) => level.GetComponentsInChildren<AudioSource>()[1];
 
-    static Material PadMaterial(PlayerMovement level, string tile) => level.TilesObj.transform.Find(tile).GetComponent<Renderer>().material;
-
     [Fact]
     public void KeysMapToTheirPadsAndNeighboursTouch()
     {
@@ -85,7 +83,7 @@ public class LevelTests
         Assert.Contains(note.anim, level.animator.parameters.Select(p => p.name));
         Assert.Equal(note.hitLocation.transform.position, arrow.transform.position);
         Assert.Equal(("handClap1", 2f), (Effects(level).played.name, Effects(level).pitch));
-        Assert.Equal(Color.green, PadMaterial(level, "Tile00").color);
+        Assert.Equal(Color.green, level.TilesObj.transform.Find("Tile00").GetComponent<Renderer>().material.color);
         Level.PlayTo(level, note._time + 6);
         Assert.Equal(80, level.health);
         Assert.Equal(0f, arrow.GetComponent<Renderer>().material.GetFloat("_AlphaMultiplier"));
