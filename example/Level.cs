@@ -77,9 +77,10 @@ public static class Level
     public static void Main(string[] args)
     {
         PlayerMovement level = Build();
-        foreach (string[] press in args.Select(a => a.Split(':')).OrderBy(p => float.Parse(p[0], CultureInfo.InvariantCulture)))
+        var presses = args.Select(a => a.Split(':')).Select(p => (beat: float.Parse(p[0], CultureInfo.InvariantCulture), key: Enum.Parse<KeyCode>(p[1])));
+        foreach (var press in presses.OrderBy(p => p.beat))
         {
-            PlayTo(level, float.Parse(press[0], CultureInfo.InvariantCulture), Enum.Parse<KeyCode>(press[1]));
+            PlayTo(level, press.beat, press.key);
         }
         PlayTo(level, float.PositiveInfinity);
         Console.WriteLine($"scene {SceneManager.sceneToLoad}, score {level.currentScore}, health {level.health}, " +
