@@ -420,11 +420,11 @@ public class PlayerMovement : MonoBehaviour
             Debug.Log("POSX: " + (songPositionInBeats - musicStartOffset).ToString() + " KEYS " + keys[0]);
 
             Note note = null;
-            // The first unpassed note in array order inside the window is taken. At 128 BPM the
-            // window is ±0.384 beats.
+            // The first unpassed note of the pressed key in array order inside the window is taken.
+            // At 128 BPM the window is ±0.384 beats.
             foreach(Note candidate in notes2)
             {
-                if(candidate != null && Mathf.Abs(candidate._time - (songPositionInBeats - 0)) < Seconds2Beats(timeToHitNote) && !candidate.notePassed)
+                if(candidate != null && Mathf.Abs(candidate._time - (songPositionInBeats - 0)) < Seconds2Beats(timeToHitNote) && !candidate.notePassed && Array.IndexOf(candidate.keys, keys[0]) >= 0)
                 {
                     note = candidate;
                     break;

@@ -104,14 +104,14 @@ public class LevelTests
     }
 
     [Fact]
-    public void AnotherPadPressedInsideTheWindowStillTakesTheNote()
+    public void AnotherPadPressedInsideTheWindowDoesNotTakeTheNote()
     {
         PlayerMovement level = Started();
         PlayerMovement.Note note = level.notes[0];
         Level.PlayTo(level, note._time, KeyCode.X);
-        Assert.Equal(note.hitLocation.transform.position, note.arrowDict["Z"].transform.position);
+        Assert.False(note.notePassed);
         Level.PlayTo(level, note._time + 6);
-        Assert.Equal((100, 20), (level.health, level.currentScore));
+        Assert.Equal((80, 0), (level.health, level.currentScore));
     }
 
     [Fact]
