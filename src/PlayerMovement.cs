@@ -306,7 +306,7 @@ public class PlayerMovement : MonoBehaviour
             {
                 GameObject hitLocation = GameObject.Find("02HitLocation");
                 arrow.transform.rotation = hitLocation.transform.rotation;
-                float midDist = (middleLocationObj.transform.position - HitLocation21.transform.position).magnitude;
+                float midDist = (middleLocationObj.transform.position - hitLocation.transform.position).magnitude;
                 float anticip = midDist / arrowSpeed;
                 note.hitLocation = hitLocation;
                 note.arrowCoroutine = StartCoroutine(LerpArrow(arrow.transform, (hitLocation.transform.forward.normalized) * -objectDist, hitLocation.transform.position + (hitLocation.transform.forward.normalized) * midDist, arrowSpawnDistance + anticip));
@@ -316,7 +316,7 @@ public class PlayerMovement : MonoBehaviour
             {
                 GameObject hitLocation = GameObject.Find("01HitLocation");
                 arrow.transform.rotation = hitLocation.transform.rotation;
-                float midDist = (middleLocationObj.transform.position - HitLocation21.transform.position).magnitude;
+                float midDist = (middleLocationObj.transform.position - hitLocation.transform.position).magnitude;
                 float anticip = midDist / arrowSpeed;
                 note.hitLocation = hitLocation;
                 note.arrowCoroutine = StartCoroutine(LerpArrow(arrow.transform, (hitLocation.transform.forward.normalized) * -objectDist, hitLocation.transform.position + (hitLocation.transform.forward.normalized) * midDist, arrowSpawnDistance + anticip));

@@ -126,6 +126,10 @@ public class LevelTests
         Assert.Equal(("scratchSound", 0.35f), (Effects(level).played.name, Effects(level).volume));
         Level.PlayTo(level, level.notes[0]._time + 7);
         Assert.Equal(0f, level.notes[0].arrowDict["Z"].GetComponent<Renderer>().material.GetFloat("_AlphaMultiplier"));
+        // The Q arrow flies on past its own hit location to the middle.
+        level.health = 100;
+        Level.PlayTo(level, level.notes[4]._time + 6);
+        Assert.Equal(0f, level.notes[4].arrowDict["Q"].transform.position.magnitude, 3);
     }
 
     [Fact]
