@@ -274,10 +274,10 @@ public class PlayerMovement : MonoBehaviour
             {
                 GameObject hitLocation = GameObject.Find("20HitLocation");
                 arrow.transform.rotation = hitLocation.transform.rotation;
+                float midDist = (middleLocationObj.transform.position - hitLocation.transform.position).magnitude;
+                float anticip = midDist / arrowSpeed;
                 note.hitLocation = hitLocation;
-                // On this pad the path ends at the hit location itself, so the duration gets no
-                // extra travel time.
-                note.arrowCoroutine = StartCoroutine(LerpArrow(arrow.transform, (hitLocation.transform.forward.normalized) * -objectDist, hitLocation.transform.position, arrowSpawnDistance));
+                note.arrowCoroutine = StartCoroutine(LerpArrow(arrow.transform, (hitLocation.transform.forward.normalized) * -objectDist, hitLocation.transform.position + (hitLocation.transform.forward.normalized) * midDist, arrowSpawnDistance + anticip));
             }
             else if (inputPos.x == 2 && inputPos.y == 1)
             {
@@ -325,8 +325,10 @@ public class PlayerMovement : MonoBehaviour
             {
                 GameObject hitLocation = GameObject.Find("12HitLocation");
                 arrow.transform.rotation = hitLocation.transform.rotation;
+                float midDist = (middleLocationObj.transform.position - hitLocation.transform.position).magnitude;
+                float anticip = midDist / arrowSpeed;
                 note.hitLocation = hitLocation;
-                note.arrowCoroutine = StartCoroutine(LerpArrow(arrow.transform, (hitLocation.transform.forward.normalized) * -objectDist, hitLocation.transform.position, arrowSpawnDistance));
+                note.arrowCoroutine = StartCoroutine(LerpArrow(arrow.transform, (hitLocation.transform.forward.normalized) * -objectDist, hitLocation.transform.position + (hitLocation.transform.forward.normalized) * midDist, arrowSpawnDistance + anticip));
             }
 
         }

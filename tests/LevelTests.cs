@@ -95,12 +95,14 @@ public class LevelTests
     public void HealthGrowsLessOutsideThePerfectWindowAndStopsAt100()
     {
         PlayerMovement level = Started();
-        level.health = 50;
-        Level.PlayTo(level, level.notes[0]._time + 0.2f, KeyCode.Z);
-        Assert.Equal(70, level.health);
         level.health = 90;
         Level.PlayTo(level, level.notes[1]._time, KeyCode.E);
         Assert.Equal(100, level.health);
+        // A late hit on C: its arrow is still flying, so no miss was taken before it.
+        Level.PlayTo(level, level.notes[5]._time - 0.5f);
+        level.health = 50;
+        Level.PlayTo(level, level.notes[5]._time + 0.2f, KeyCode.C);
+        Assert.Equal(70, level.health);
     }
 
     [Fact]
