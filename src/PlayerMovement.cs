@@ -343,7 +343,7 @@ public class PlayerMovement : MonoBehaviour
     {
 
         // Only entries with a positive time are kept. Null and zero-time slots are dropped.
-        Note[] nonNullStructs = Array.FindAll(array, e => e._time > 0);
+        Note[] nonNullStructs = Array.FindAll(array, e => e != null && e._time > 0);
         // JsonUtility cannot serialize a bare top-level array, so the notes are wrapped in an
         // object.
         string json = JsonUtility.ToJson(new ArrayWrapper { items = nonNullStructs }, true); // 'true' for pretty print
@@ -456,7 +456,7 @@ public class PlayerMovement : MonoBehaviour
                 // Stopping the flight is what prevents a miss. Otherwise LerpArrow would finish
                 // and take 20 health for this note.
                 StopCoroutine(note.arrowCoroutine);
-                arrow.GetComponent<Renderer>().material.SetColor("_Color", new Color(255,252,179,1));
+                arrow.GetComponent<Renderer>().material.SetColor("_Color", new Color(255/255f,252/255f,179/255f,1));
                 StartCoroutine(LerpArrowAlpha(1f, 0f, lerpArrowAlphaDuration, arrow.GetComponent<Renderer>()));
                 audioSource.pitch = 2f;
                 audioSource.clip = osuClip;
@@ -471,6 +471,7 @@ public class PlayerMovement : MonoBehaviour
                 foreach(string key in note.keys){
                     Vector2Int pos = keyToPos(key);
                     tiles[pos.x, pos.y].GetComponent<Renderer>().material.color = Color.green;
+                    tiles[pos.x, pos.y].GetComponent<Renderer>().enabled = true;
                     note.notePassed = true;
                     nextNoteIndex++;
                 }
