@@ -131,7 +131,7 @@ public class LevelTests
         // The Q arrow flies on past its own hit location to the middle.
         level.health = 100;
         Level.PlayTo(level, level.notes[4]._time + 6);
-        Assert.Equal(0f, level.notes[4].arrowDict["Q"].transform.position.magnitude, 3);
+        Assert.Equal(0f, Vector3.Distance(level.middleLocationObj.transform.position, level.notes[4].arrowDict["Q"].transform.position), 3);
     }
 
     [Fact]
