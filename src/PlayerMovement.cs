@@ -160,7 +160,7 @@ public class PlayerMovement : MonoBehaviour
         audioSource = gameObject.AddComponent<AudioSource>();
         audioSource.clip = osuClip;
         // Throws if the map file is missing, and the scene then never starts.
-        string json = File.ReadAllText(Path.Combine(Application.streamingAssetsPath, $"Maps/map11.json"));
+        string json = File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "Maps/map11.json"));
         Beatmap beatmap = JsonUtility.FromJson<Beatmap>(json);
         this.sections = beatmap.sections;
         notes = new Note[1000];
@@ -403,7 +403,7 @@ public class PlayerMovement : MonoBehaviour
             SceneManager.LoadScene("Menu");
         }
         // Determine how many seconds since the song started.
-        songPosition = (float)(AudioSettings.dspTime - dspSongTime - 0 - musicStartOffset);
+        songPosition = (float)(AudioSettings.dspTime - dspSongTime - musicStartOffset);
 
         // Convert that to the current beat number.
         songPositionInBeats = songPosition / secPerBeat;
@@ -426,7 +426,7 @@ public class PlayerMovement : MonoBehaviour
             // At 128 BPM the window is ±0.384 beats.
             foreach(Note candidate in notes2)
             {
-                if(candidate != null && Mathf.Abs(candidate._time - (songPositionInBeats - 0)) < Seconds2Beats(timeToHitNote) && !candidate.notePassed && Array.IndexOf(candidate.keys, keys[0]) >= 0)
+                if(candidate != null && Mathf.Abs(candidate._time - songPositionInBeats) < Seconds2Beats(timeToHitNote) && !candidate.notePassed && Array.IndexOf(candidate.keys, keys[0]) >= 0)
                 {
                     note = candidate;
                     break;
@@ -436,7 +436,7 @@ public class PlayerMovement : MonoBehaviour
                 note.notePassed = true;
                 // The perfect window is ±0.045 s, which is 0.096 beats at 128 BPM. A perfect hit
                 // restores 30 health and a normal hit restores 20, with health capped at 100.
-                if(Mathf.Abs(note._time - ((songPositionInBeats))) <= Seconds2Beats(timeToHitNotePerfect)){
+                if(Mathf.Abs(note._time - songPositionInBeats) <= Seconds2Beats(timeToHitNotePerfect)){
                     health = (int)(Mathf.Clamp((health + 30), 0, 100));
                     
                 }else{
@@ -628,9 +628,9 @@ public class PlayerMovement : MonoBehaviour
             
             
             // The distance cancels out, so t is simply elapsed time divided by duration.
-            float t = ((float)(AudioSettings.dspTime) - (float)startTime) * distance/ duration / distance;
+            float t = ((float)AudioSettings.dspTime - startTime) * distance/ duration / distance;
             if(index == 1){
-                float songPosBeats = (float)(AudioSettings.dspTime - dspSongTime - 0 - musicStartOffset) / secPerBeat;
+                float songPosBeats = (float)(AudioSettings.dspTime - dspSongTime - musicStartOffset) / secPerBeat;
                 Debug.Log("NOTE0:" + ((Time.time - startTime).ToString() + "SONGPOSBEATS: " + songPosBeats.ToString() +" LOCATION: " + target.position.ToString()));
             }
             target.position = Vector3.Lerp(pointA, pointB, t);
