@@ -647,7 +647,6 @@ public class PlayerMovement : MonoBehaviour
         audioSource.Play();
 
 
-        // Your model passed over the target line code
         if (health <= 0)
         {
             // The high score is written only when it is beaten. Then the same scene reloads to
