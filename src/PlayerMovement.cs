@@ -79,7 +79,7 @@ public class PlayerMovement : MonoBehaviour
     public int nextNoteIndex;
 
     public int oscillate;
-    public Vector3 TilesSpawnOffset = new Vector3(0,0,0);
+    public Vector3 TilesSpawnOffset = Vector3.zero;
     public GameObject HitLocation21;
     public void HandleAnimEnded()
     {
@@ -246,7 +246,7 @@ public class PlayerMovement : MonoBehaviour
             float x = CalculateX(objectDist);
             note.arrowDict = new Dictionary<string, GameObject>();
             Vector2Int inputPos = keyToPos(note.keys[0]);
-            GameObject arrow = GameObject.Instantiate(arrowPrefab, Vector3.zero, Quaternion.Euler(0f, 0f, 0f));
+            GameObject arrow = GameObject.Instantiate(arrowPrefab, Vector3.zero, Quaternion.identity);
             note.arrowDict.Add(note.keys[0], arrow);
 
             if (inputPos.x == 0 && inputPos.y == 0)
@@ -443,7 +443,7 @@ public class PlayerMovement : MonoBehaviour
                     health = (int)(Mathf.Clamp((health + 20), 0, 100));
                 }
                 currentScore += 20;
-                Vector3 loc = new Vector3(0,0,0);
+                Vector3 loc = Vector3.zero;
                 Debug.Log("NOTE FOUND: "+ note.pos.ToString() );
                 if(note.hitLocation != null){
                     loc = note.hitLocation.transform.position;
