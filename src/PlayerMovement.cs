@@ -897,11 +897,11 @@ public class PlayerMovement : MonoBehaviour
 
 
             // Both pads must exist in tiles, or this throws. Only InitTiles2 fills them.
-            Transform tileFuckingTransform = tiles[oldPosition.x, oldPosition.y].transform;
-            Transform tileRealFuckingTransform = tiles[currentPosition.x, currentPosition.y].transform;
+            Transform oldTileTransform = tiles[oldPosition.x, oldPosition.y].transform;
+            Transform currentTileTransform = tiles[currentPosition.x, currentPosition.y].transform;
             float heightOffset = 3.3f;
             // The dancer moves between pad centres at a fixed height of 3.3.
-            StartCoroutine(LerpObject(new Vector3(tileFuckingTransform.position.x, heightOffset, tileFuckingTransform.position.z), new Vector3(tileRealFuckingTransform.position.x, heightOffset, tileRealFuckingTransform.position.z), lerpDuration));
+            StartCoroutine(LerpObject(new Vector3(oldTileTransform.position.x, heightOffset, oldTileTransform.position.z), new Vector3(currentTileTransform.position.x, heightOffset, currentTileTransform.position.z), lerpDuration));
             
         }
         return hits;
