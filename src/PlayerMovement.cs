@@ -709,7 +709,7 @@ public class PlayerMovement : MonoBehaviour
 
         if (parentObject == null)
         {
-            Debug.LogError("Parent GameObject 'Lol' not found.");
+            Debug.LogError("Parent GameObject 'TilesObj' not found.");
             return;
         }
 
